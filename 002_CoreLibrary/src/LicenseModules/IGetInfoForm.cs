@@ -1,0 +1,7 @@
+namespace CoreLibrary.LicenseModules
+{
+    public interface IGetInfoForm
+    {
+        bool GetInfo(out string accountCode);
+    }
+}

@@ -1,0 +1,9 @@
+using CoreLibrary.Log;
+
+namespace CoreLibrary.LicenseModules
+{
+    public interface ILogger
+    {
+        void LogMsgI(string msg, LogLevel level = LogLevel.Info);
+    }
+}

@@ -1,0 +1,7 @@
+namespace CoreLibrary.LicenseModules
+{
+    public interface IMessageShow
+    {
+        void ShowMessage(string title, string message);
+    }
+}

@@ -1,0 +1,8 @@
+namespace CoreLibrary.LicenseModules
+{
+    public interface IWaitForm
+    {
+        void UnblockingWait(string caption);
+        void Close();
+    }
+}
