@@ -50,7 +50,12 @@ namespace BackupProject
             bool needExitApplication = StartApp.StartChecking(iniFilePath, Pathes.GetAppFolder());
 
             if (!needExitApplication)
+            {
+                // Show sets the window visible, so a tray start hides it again once it is built.
                 mainWindow.Show();
+                if (justTray)
+                    mainWindow.Hide();
+            }
             else
                 mainWindow.Close();
         }

@@ -90,7 +90,7 @@ namespace BackupProject
                 var isFilesEqual = false;
                 // The part folder is named after the original file, so its directory with the
                 // split folder segment removed gives back the original file path.
-                var orgFilePath = Path.GetDirectoryName(splitFolder).Replace("\\" + _config.SplitFilesFolder, "");
+                var orgFilePath = Path.GetDirectoryName(splitFolder).Replace(Path.DirectorySeparatorChar + _config.SplitFilesFolder, "");
                 var tempFilePath = orgFilePath + _config.TempExt;
 
                 // A target that cannot be deleted is skipped and reported to the caller rather
@@ -266,7 +266,7 @@ namespace BackupProject
 
                         // The part index is padded to four digits (.0000, .0001) so that name
                         // order matches part order. Past 9999 parts that ordering is lost.
-                        var pathFile = folderOutputPath + "\\" + fi.Name + '.' + String.Format("{0:D4}", i) + _config.SplitExt;
+                        var pathFile = folderOutputPath + Path.DirectorySeparatorChar + fi.Name + '.' + String.Format("{0:D4}", i) + _config.SplitExt;
 
                         using (var writer = new FileStream(pathFile, FileMode.Create))
                         {

@@ -21,7 +21,16 @@ namespace BackupProject
         {
             if (!CheckAndSetKeys(config, mainForm))
                 return false;
+            CheckAndSetDatabase(config, storage);
+            return true;
+        }
 
+        /// <summary>
+        /// A missing local catalogue comes from storage, or from TemplateDatabase.db on first use;
+        /// its schema is then migrated.
+        /// </summary>
+        public static void CheckAndSetDatabase(Configuration config, IStorage storage)
+        {
             var dbFullLocalPath = Path.Combine(config.LocalFolderPath, config.InvisibleDbFolder);
             var dbFullServerPath = Path.Combine(config.AccountCode, config.TaskName + "_db");
             var databaseFullName = Path.Combine(dbFullLocalPath, config.DatabaseName);
@@ -58,7 +67,6 @@ namespace BackupProject
                 }
             }
             Migrator.CheckDatabase(databaseFullName);
-            return true;
         }
 
         private static bool CheckAndSetKeys(Configuration config, MainWindow mainForm)
@@ -228,7 +236,7 @@ namespace BackupProject
                 if (Path.GetExtension(path) == config.SplitExt)
                 {
                     var dbName = (Path.GetDirectoryName(path)).
-                        Replace(config.SplitFilesFolder + "\\", "");
+                        Replace(config.SplitFilesFolder + Path.DirectorySeparatorChar, "");
                     if (recreatedList.All(existName => existName != dbName))
                     {
                         recreatedList.Add(dbName);

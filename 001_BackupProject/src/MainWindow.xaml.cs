@@ -43,7 +43,7 @@ namespace BackupProject
             try
             {
                 _config.SetMainProperties();
-                _storage = new ServerFile(_config); 
+                _storage = _config.LocalFolderStorage == "" ? (IStorage)new ServerFile(_config) : new LocalStorage(_config);
                 _processor = new Processor(this, _config); 
                 _autoBackup = new AutoBackup(_config, _processor, this); 
                 SetBeginAttributes();

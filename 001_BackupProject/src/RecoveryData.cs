@@ -377,7 +377,7 @@ namespace BackupProject
             // The temp file sits on the target's drive under TempFolderForLoad and TaskName. Local
             // "D:\Data\x\a.txt" with LocalFolderPath "D:\Data" gives
             // "D:\<TempFolderForLoad>\<TaskName>\x\a.txt".
-            string uploadTepmFile = Path.Combine(Path.GetPathRoot(localPath), _config.TempFolderForLoad, _config.TaskName, localPath.Replace(_config.LocalFolderPath + "\\", ""));
+            string uploadTepmFile = Path.Combine(Path.GetPathRoot(localPath), _config.TempFolderForLoad, _config.TaskName, localPath.Replace(_config.LocalFolderPath + Path.DirectorySeparatorChar, ""));
             string archiveTempFile = uploadTepmFile + _config.CompressExt + _config.TempExt;
             string afterProcTempFile = localPath;
 

@@ -63,7 +63,7 @@ namespace BackupProject
 
         private void CreateWindow_Initialized(object sender, EventArgs e)
         {
-            List<Commit> commits = FindCommits();
+            List<Commit> commits = Commit.FindCommits(_config);
 
             foreach (var commit in commits)
             {
@@ -94,10 +94,28 @@ namespace BackupProject
 
             return curDate;
         }
+    }
 
-        private List<Commit> FindCommits()
+    public class Commit
+    {
+        public long CommitNum { get; set; }
+        public DateTime CommitDate { get; set; }
+        public string StrCommitDate { get; set; }
+
+        public Commit(long commitNum, string commitDate)
         {
-            string idxDbPath = Path.Combine(_config.LocalFolderPath, _config.InvisibleDbFolder, _config.DatabaseName);
+            CommitNum = commitNum;
+            // add_date must match this format exactly, or ParseExact throws a FormatException.
+            CommitDate = DateTime.ParseExact(commitDate, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+            StrCommitDate = commitDate;
+        }
+
+        /// <summary>
+        /// The catalogue's commits, newest first, each with its latest add_date.
+        /// </summary>
+        public static List<Commit> FindCommits(Configuration config)
+        {
+            string idxDbPath = Path.Combine(config.LocalFolderPath, config.InvisibleDbFolder, config.DatabaseName);
             List<Commit> commits = new List<Commit>();
 
             using (SQLiteConnection sqlCon = new SQLiteConnection(string.Format("Data Source={0};", idxDbPath)))
@@ -129,21 +147,6 @@ namespace BackupProject
             }
 
             return commits;
-        }
-    }
-
-    public class Commit
-    {
-        public long CommitNum { get; set; }
-        public DateTime CommitDate { get; set; }
-        public string StrCommitDate { get; set; }
-
-        public Commit(long commitNum, string commitDate)
-        {
-            CommitNum = commitNum;
-            // add_date must match this format exactly, or ParseExact throws a FormatException.
-            CommitDate = DateTime.ParseExact(commitDate, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-            StrCommitDate = commitDate;
         }
     }
 }

@@ -7,8 +7,16 @@ namespace CoreLibrary
 {
     public class WeServerRequest
     {
-        private const string FirstServer = "http://api.primary.example";
-        private const string FirstServerExc = "http://exc.primary.example";
+        // BACKUP_SERVER_URL points both addresses at another server, such as a stand-in on this machine.
+        private static string FirstServer
+        {
+            get { return Environment.GetEnvironmentVariable("BACKUP_SERVER_URL") ?? "http://api.primary.example"; }
+        }
+
+        private static string FirstServerExc
+        {
+            get { return Environment.GetEnvironmentVariable("BACKUP_SERVER_URL") ?? "http://exc.primary.example"; }
+        }
 
         //hidden urls
         private static readonly string SecondServer;

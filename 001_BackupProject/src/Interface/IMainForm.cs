@@ -12,7 +12,7 @@ namespace BackupProject.Interface
         void AfterEstimate(long operationLength, int filesNumber, List<string> namesToBackup, bool preview, bool isBackup);
         void StatusUpdate(long loadedData, int uploadedFileNum, int filesNumber, long totalSize, bool isBackup);
         void SetBeginAttributes();
-        void SetContent(string labelContent, string progressLabel, bool delOperation);
+        void SetContent(string labelContent, string progressLabel, bool delOperation = false);
         void CompleteOperation(List<string> lockedFiles, bool autoBackupOperation);
         void OnError(Exception ex);
     }

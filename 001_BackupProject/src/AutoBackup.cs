@@ -1,0 +1,33 @@
+using System;
+using System.Threading;
+using BackupProject.Interface;
+
+namespace BackupProject
+{
+    /// <summary>
+    /// Starts a backup once BackupFrequency seconds have passed since the last one, while the
+    /// program is neither busy nor showing a dialog. A frequency of 0 means never.
+    /// </summary>
+    class AutoBackup
+    {
+        public readonly Thread TrackingThread;
+
+        public AutoBackup(Configuration config, Processor processor, IBackup mainForm)
+        {
+            TrackingThread = new Thread(() =>
+            {
+                while (true)
+                {
+                    Thread.Sleep(1000);
+                    var now = (long)Math.Round(DateTime.Now.Subtract(new DateTime(1970, 1, 1)).TotalSeconds);
+                    if (config.BackupFrequency > 0 && now - config.LastBackupTime >= config.BackupFrequency
+                        && !processor.IsWorking && !processor.IsWindowWork)
+                    {
+                        mainForm.EstimateData(false, true, true);
+                    }
+                }
+            }) { IsBackground = true };
+            TrackingThread.Start();
+        }
+    }
+}
