@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -15,6 +16,8 @@ namespace BackupProject
     /// </summary>
     public class BackupData
     {
+        private const string DateFormat = "yyyy-MM-dd HH:mm:ss";
+
         public bool IsCancelled;
         public bool IsWorking;
         public bool IsCompleted;
@@ -73,7 +76,7 @@ namespace BackupProject
         public static void AddToSql(FileInfo fileInfo, string localFolderPath, bool isCompressed, long version, long serverVersion, long commitNum, SQLiteConnection sqlCon)
         {
             InsertRow(fileInfo.Name, RelativeFolder(fileInfo.DirectoryName, localFolderPath), version, serverVersion, 0,
-                isCompressed, Crc32.GetFileCrc(fileInfo.FullName), fileInfo.Length, fileInfo.LastWriteTime.ToString(DateFormat), commitNum, sqlCon);
+                isCompressed, Crc32.GetFileCrc(fileInfo.FullName), fileInfo.Length, fileInfo.LastWriteTime.ToString(DateFormat, CultureInfo.InvariantCulture), commitNum, sqlCon);
         }
 
         /// <summary>
@@ -84,8 +87,6 @@ namespace BackupProject
             InsertRow((string)record["filename"], (string)record["folder"], version + 1, serverVersion, 1,
                 Convert.ToBoolean(record["is_compressed"]), (long)record["crc32"], (long)record["file_size"], (string)record["last_change_date"], commitNum, sqlCon);
         }
-
-        private const string DateFormat = "yyyy-MM-dd HH:mm:ss";
 
         private static void InsertRow(string fileName, string folder, long version, long serverVersion, int isDeleted, bool isCompressed, long crc, long size, string changeDate, long commitNum, SQLiteConnection sqlCon)
         {
@@ -106,7 +107,7 @@ namespace BackupProject
                 cmd.Parameters.AddWithValue("@isCompressed", isCompressed ? 1 : 0);
                 cmd.Parameters.AddWithValue("@crc", crc);
                 cmd.Parameters.AddWithValue("@size", size);
-                cmd.Parameters.AddWithValue("@addDate", DateTime.Now.ToString(DateFormat));
+                cmd.Parameters.AddWithValue("@addDate", DateTime.Now.ToString(DateFormat, CultureInfo.InvariantCulture));
                 cmd.Parameters.AddWithValue("@changeDate", changeDate);
                 cmd.Parameters.AddWithValue("@commit", commitNum);
                 cmd.ExecuteNonQuery();
@@ -169,7 +170,7 @@ namespace BackupProject
                     var nextVersion = (long)record["version"] + 1;
                     if ((long)record["is_deleted"] != 0)
                         return nextVersion;
-                    if ((string)record["last_change_date"] == fileInfo.LastWriteTime.ToString(DateFormat))
+                    if ((string)record["last_change_date"] == fileInfo.LastWriteTime.ToString(DateFormat, CultureInfo.InvariantCulture))
                         return -1;
                     if (Helpers.CheckLockedForOpen(fileInfo.FullName))
                     {
