@@ -103,7 +103,7 @@ namespace BackupTests
             Assert.Equal("local", SettingsFile.Get(path, "Host"));
         }
 
-        private static string TodaysLog(string appName)
+        internal static string TodaysLog(string appName)
         {
             var path = Path.Combine(Pathes.GetAppFolder(appName), "Logs", string.Format("{0:MM.dd.yy}", DateTime.Now), appName + ".log");
             return File.Exists(path) ? File.ReadAllText(path) : "";
@@ -214,8 +214,7 @@ namespace BackupTests
                 Assert.Contains(message, (string)logged["msg"]);
                 Assert.Equal(2, (int)logged["level"]);
             });
-            var path = Path.Combine(Pathes.GetAppFolder("BackupTests"), "Logs", string.Format("{0:MM.dd.yy}", DateTime.Now), "BackupTests.log");
-            Assert.Contains("error: System.InvalidOperationException: " + message, File.ReadAllText(path));
+            Assert.Contains("error: System.InvalidOperationException: " + message, CoreLibraryTests.TodaysLog("BackupTests"));
         }
 
         [Fact]

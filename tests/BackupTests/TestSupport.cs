@@ -213,7 +213,7 @@ namespace BackupTests
         public List<string> ServerFiles(params string[] folder)
         {
             var names = Storage.GetFiles(ServerPath(folder)) ?? new string[0];
-            return new List<string>(Array.ConvertAll(names, name => Path.GetFileName(name.Replace('\\', '/').Replace('/', Path.DirectorySeparatorChar))));
+            return new List<string>(Array.ConvertAll(names, name => name.Substring(name.LastIndexOfAny(new[] { '/', '\\' }) + 1)));
         }
     }
 }
