@@ -1,4 +1,3 @@
-using System;
 using System.Threading;
 using BackupProject.Interface;
 
@@ -19,8 +18,7 @@ namespace BackupProject
                 while (true)
                 {
                     Thread.Sleep(1000);
-                    var now = (long)Math.Round(DateTime.Now.Subtract(new DateTime(1970, 1, 1)).TotalSeconds);
-                    if (config.BackupFrequency > 0 && now - config.LastBackupTime >= config.BackupFrequency
+                    if (config.BackupFrequency > 0 && Configuration.NowSeconds() - config.LastBackupTime >= config.BackupFrequency
                         && !processor.IsWorking && !processor.IsWindowWork)
                     {
                         mainForm.EstimateData(false, true, true);

@@ -14,6 +14,9 @@ namespace BackupProject
     /// </summary>
     public class Configuration
     {
+        // The key the S3 keys are XOR-encrypted with in the ini (Helpers writes them, ReadKey reads them).
+        public const string KeysXorKey = "XOR_KEY_PLACEHOLDER";
+
         public readonly string IniFilePath;
         public readonly IniRw2 OpenIniFile;
 
@@ -82,14 +85,19 @@ namespace BackupProject
         /// </summary>
         public void UpdateLastBackupTime()
         {
-            LastBackupTime = (long)Math.Round(DateTime.Now.Subtract(new DateTime(1970, 1, 1)).TotalSeconds);
+            LastBackupTime = NowSeconds();
             OpenIniFile.Write(TaskName, "LastBackupTime", LastBackupTime.ToString(CultureInfo.InvariantCulture));
+        }
+
+        public static long NowSeconds()
+        {
+            return (long)Math.Round(DateTime.Now.Subtract(new DateTime(1970, 1, 1)).TotalSeconds);
         }
 
         private string ReadKey(string name)
         {
             var encrypted = OpenIniFile.Read("General", name, "");
-            return encrypted == "" ? "" : CommonTools.DecryptStringXor(encrypted, "XOR_KEY_PLACEHOLDER");
+            return encrypted == "" ? "" : CommonTools.DecryptStringXor(encrypted, KeysXorKey);
         }
 
         private List<string> ReadList(string name)

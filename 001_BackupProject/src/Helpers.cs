@@ -94,8 +94,8 @@ namespace BackupProject
                 var secretKey = (string) dt["SecretKey"];
                 config.AccessKey = accessKey;
                 config.SecretKey = secretKey;
-                config.OpenIniFile.Write("General", "AccessKey", CommonTools.EncryptStringXor(accessKey, "XOR_KEY_PLACEHOLDER"));
-                config.OpenIniFile.Write("General", "SecretKey", CommonTools.EncryptStringXor(secretKey, "XOR_KEY_PLACEHOLDER"));
+                config.OpenIniFile.Write("General", "AccessKey", CommonTools.EncryptStringXor(accessKey, Configuration.KeysXorKey));
+                config.OpenIniFile.Write("General", "SecretKey", CommonTools.EncryptStringXor(secretKey, Configuration.KeysXorKey));
             }
             return true;
         }

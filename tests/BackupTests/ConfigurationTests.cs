@@ -26,8 +26,8 @@ namespace BackupTests
             Assert.False(startApp.CancelClick(iniPath));
             var ini = new IniRw2(iniPath);
             ini.Write("Account", "AccountCode", "ACC1");
-            ini.Write("General", "AccessKey", CommonTools.EncryptStringXor("AKIDEXAMPLE", "XOR_KEY_PLACEHOLDER"));
-            ini.Write("General", "SecretKey", CommonTools.EncryptStringXor("secret/key+1", "XOR_KEY_PLACEHOLDER"));
+            ini.Write("General", "AccessKey", CommonTools.EncryptStringXor("AKIDEXAMPLE", Configuration.KeysXorKey));
+            ini.Write("General", "SecretKey", CommonTools.EncryptStringXor("secret/key+1", Configuration.KeysXorKey));
             Assert.Equal(new[] { "One", "Two" }, Helpers.GetAllTaskNames(ini));
             Assert.DoesNotContain("AKIDEXAMPLE", File.ReadAllText(iniPath));
 

@@ -134,8 +134,8 @@ namespace BackupTests
             new StartApp().CreateTask(Folder, "Task1", 0, IniPath);
             var ini = new IniRw2(IniPath);
             ini.Write("Account", "AccountCode", Guid.NewGuid().ToString("N"));
-            ini.Write("General", "AccessKey", CommonTools.EncryptStringXor("testing", "XOR_KEY_PLACEHOLDER"));
-            ini.Write("General", "SecretKey", CommonTools.EncryptStringXor("secret", "XOR_KEY_PLACEHOLDER"));
+            ini.Write("General", "AccessKey", CommonTools.EncryptStringXor("testing", Configuration.KeysXorKey));
+            ini.Write("General", "SecretKey", CommonTools.EncryptStringXor("secret", Configuration.KeysXorKey));
             if (localStorage)
                 ini.Write("General", "LocalFolderStorage", Path.Combine(Root, "storage"));
             else
