@@ -296,9 +296,9 @@ namespace BackupProject
             
             using (var writer = new FileStream(fileOutputPath, FileMode.Create))
             {
-                // Parts are appended in the order GetFiles returns them, and the four-digit suffix
-                // is what keeps them in sequence.
-                foreach (var fi in di.GetFiles("*" + _config.SplitExt))
+                // Parts are appended in name order, and the four-digit suffix is what keeps them
+                // in sequence.
+                foreach (var fi in di.GetFiles("*" + _config.SplitExt).OrderBy(f => f.Name, StringComparer.Ordinal))
                 {
                     if (IsCancelled)
                     {

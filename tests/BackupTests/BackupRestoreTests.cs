@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using BackupProject;
+using CoreLibrary.Config;
 using Xunit;
 
 namespace BackupTests
@@ -100,10 +101,20 @@ namespace BackupTests
         public void EstimateRestoreAndRestoreBringBackTheFirstBackup()
         {
             var task = MakeTask();
+            // 1 MB parts, so the 2.5 MB database file goes up and comes back in three parts.
+            new IniRw2(task.IniPath).Write("Task1", "PartFileSize", "1");
+            task.Config.SetMainProperties();
+            var database = new byte[2500000];
+            new Random(1).NextBytes(database);
+            File.WriteAllBytes(task.PathOf("data.mdb"), database);
             task.Backup(false);
             Thread.Sleep(1100);
             Change(task, "notes.txt", "second notes");
-            Change(task, "data.mdb", "database changed");
+            var changedDatabase = (byte[])database.Clone();
+            changedDatabase[10]++;
+            changedDatabase[2400000]++;
+            File.WriteAllBytes(task.PathOf("data.mdb"), changedDatabase);
+            File.SetLastWriteTime(task.PathOf("data.mdb"), DateTime.Now.AddMinutes(1));
             File.Delete(task.PathOf("sub/inner.bin"));
             task.Write("new.bin", "added later");
             task.Backup(false);
@@ -118,7 +129,8 @@ namespace BackupTests
             Assert.Equal("estimate", task.Form.Next());
             task.WaitIdle();
             Assert.Equal(new[] { "data.mdb", "notes.txt", "sub/inner.bin" }, Sorted(task.Form.Names.Select(name => name.Replace('\\', '/'))));
-            Assert.Equal("first notes".Length + "inner data".Length + "database contents".Length + EndMarkerLength, task.Form.Length);
+            // Only the two changed parts of the database file are fetched.
+            Assert.Equal("first notes".Length + "inner data".Length + database.Length - 1000000 + EndMarkerLength, task.Form.Length);
             Assert.Equal("second notes", task.Read("notes.txt"));
             Assert.False(File.Exists(task.PathOf("sub/inner.bin")));
             Assert.Empty(PartFiles(task));
@@ -132,11 +144,11 @@ namespace BackupTests
             Assert.Equal("first notes", task.Read("notes.txt"));
             Assert.Equal("second notes", task.Read("notes.txt.bak"));
             Assert.Equal("inner data", task.Read("sub/inner.bin"));
-            Assert.Equal("database contents", task.Read("data.mdb"));
-            Assert.Equal("database changed", task.Read("data.mdb.bak"));
+            Assert.Equal(database, File.ReadAllBytes(task.PathOf("data.mdb")));
+            Assert.Equal(changedDatabase, File.ReadAllBytes(task.PathOf("data.mdb.bak")));
             Assert.Equal("added later", task.Read("new.bin"));
             Assert.Empty(PartFiles(task));
-            Assert.Equal(new[] { "data.mdb.tmp.0000.part|3|1", "inner.bin|3|1", "notes.txt|3|1" },
+            Assert.Equal(new[] { "data.mdb.tmp.0000.part|3|1", "data.mdb.tmp.0002.part|3|1", "inner.bin|3|1", "notes.txt|3|1" },
                 task.Query("SELECT filename, version, server_version FROM files WHERE commit_num = 3 ORDER BY filename"));
             Assert.Equal(new[] { "files.db.gz@0", "files.db.gz@1", "files.db.gz@2" }, Sorted(task.ServerFiles("Task1_db")));
         }

@@ -59,7 +59,11 @@ namespace BackupTests
             process.ErrorDataReceived += (s, e) => { };
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => process.Kill();
+            // The tests run in their own application domain, which is unloaded before the
+            // process exits, so both ends stop the server.
+            EventHandler stop = (s, e) => process.Kill();
+            AppDomain.CurrentDomain.ProcessExit += stop;
+            AppDomain.CurrentDomain.DomainUnload += stop;
             for (var i = 0; i < 300; i++)
             {
                 try
