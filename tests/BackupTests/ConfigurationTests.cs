@@ -47,7 +47,7 @@ namespace BackupTests
             Assert.Equal(5, config.SplitFileSizeMb);
             Assert.Equal(5, config.LoadThreadsNumber);
             Assert.Equal(0, config.BackupFrequency);
-            Assert.InRange(DateTime.Now.Subtract(new DateTime(1970, 1, 1)).TotalSeconds - config.LastBackupTime, -2, 60);
+            Assert.InRange(Configuration.NowSeconds() - config.LastBackupTime, -2, 60);
 
             // Select task writes LastTask; Settings writes the task's values; the window then re-reads.
             ini.Write("LastTask", "TaskName", "Two");
@@ -99,7 +99,7 @@ namespace BackupTests
         {
             var config = new Configuration("none.ini");
             config.BackupFrequency = frequency;
-            config.LastBackupTime = (long)DateTime.Now.Subtract(new DateTime(1970, 1, 1)).TotalSeconds - secondsSinceLastBackup;
+            config.LastBackupTime = Configuration.NowSeconds() - secondsSinceLastBackup;
             var processor = new Processor(new FakeForm(), config) { IsWorking = working };
             var form = new FakeBackup();
             new AutoBackup(config, processor, form);
