@@ -90,6 +90,12 @@ namespace CoreLibrary
             {
                 return HttpRequestEx(inputs, false);
             }
+            // A POST is sent again through the proxy only when it never reached the server.
+            catch (WebException ex) when (inputs.IsPost && ex.Status != WebExceptionStatus.ConnectFailure
+                                          && ex.Status != WebExceptionStatus.NameResolutionFailure)
+            {
+                throw;
+            }
             catch (Exception)
             {
                 return HttpRequestEx(inputs, true);

@@ -17,8 +17,11 @@ namespace BackupTests
 {
     public class CoreLibraryTests
     {
+        private static int _failedRequests;
+
         /// <summary>
-        /// Answers every request with what it received; /cookie also sets a cookie.
+        /// Answers every request with what it received; /cookie also sets a cookie, and /fail
+        /// answers 500 and is counted.
         /// </summary>
         private static string StartEchoServer()
         {
@@ -33,6 +36,11 @@ namespace BackupTests
                     var context = listener.GetContext();
                     if (context.Request.Url.AbsolutePath == "/cookie")
                         context.Response.Headers.Add("Set-Cookie", "session=abc; Path=/");
+                    if (context.Request.Url.AbsolutePath == "/fail")
+                    {
+                        Interlocked.Increment(ref _failedRequests);
+                        context.Response.StatusCode = 500;
+                    }
                     var body = new StreamReader(context.Request.InputStream).ReadToEnd();
                     var echo = string.Format("{0} {1}|{2}|{3}|{4}|{5}", context.Request.HttpMethod, context.Request.Url.AbsolutePath,
                         context.Request.ContentType, context.Request.Headers["Authorization"], context.Request.Headers["Cookie"], body);
@@ -57,6 +65,9 @@ namespace BackupTests
             var auth = NetworkTools.HttpRequestEx(new HttpParams { Url = url + "auth", IsPost = false, BasicAuth = "dXNlcjpwYXNz" });
             Assert.Equal(200, auth.RespCode);
             Assert.StartsWith("GET /auth||Basic dXNlcjpwYXNz|", auth.Body);
+            // A POST that the server answers with an error is not sent a second time.
+            Assert.Throws<WebException>(() => NetworkTools.HttpPostJson(url + "fail", "{}"));
+            Assert.Equal(1, _failedRequests);
 
             var file = Path.GetTempFileName();
             NetworkTools.DownloadFile(url + "file", file, cookies);

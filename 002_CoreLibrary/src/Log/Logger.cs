@@ -23,12 +23,14 @@ namespace CoreLibrary.Log
         private static void list_to_file(string filename, List<string> input, FileMode fileMode, Encoding encoding)
         {
             if (input == null) return;
-            FileStream f_list = new FileStream(filename, fileMode, FileAccess.Write);
-            StreamWriter sw = new StreamWriter(f_list, encoding);
-            foreach (string a in input)
-                sw.WriteLine(a);
-            sw.Close();
-            f_list.Close();
+            using (FileStream f_list = new FileStream(filename, fileMode, FileAccess.Write))
+            using (StreamWriter sw = new StreamWriter(f_list, encoding))
+            {
+                foreach (string a in input)
+                    sw.WriteLine(a);
+                sw.Close();
+                f_list.Close();
+            }
         }
 
         public static string get_cur_date()
