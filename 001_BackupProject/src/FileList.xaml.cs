@@ -103,7 +103,7 @@ namespace BackupProject
                 paragraph.Inlines.Add("\r\n");
 
                 pathTooLongCount++;
-                if (pathTooLongCount == 1001)
+                if (pathTooLongCount == 1000 && namesToBackup.Count > 1000)
                 {
                     paragraph.Inlines.Add(new Run("..."));
                     paragraph.Inlines.Add("\r\n");

@@ -85,7 +85,7 @@ namespace BackupProject
                 json.Add(new JProperty("accCode", config.AccountCode));
                 json.Add(new JProperty("password", password));
                 var parsJson = json.ToString();
-                var data = new HttpParams { Url = "http://api.example/main/RequestHandler.php", Data = parsJson, IsJson = true };
+                var data = new HttpParams { Url = "https://api.example/main/RequestHandler.php", Data = parsJson, IsJson = true };
                 var result = NetworkTools.HttpRequestEx(data);
 
                 var dt = CommonTools.CheckJson(result.Body);

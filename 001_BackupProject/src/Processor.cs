@@ -76,6 +76,7 @@ namespace BackupProject
                 }
                 catch (Exception ex)
                 {
+                    IsWorking = false;
                     MainForm.OnError(ex);
                 }
             });
@@ -111,11 +112,13 @@ namespace BackupProject
                     }
                     else
                     {
+                        IsWorking = false;
                         MainForm.SetBeginAttributes();
                     }
                 }
                 catch (Exception ex)
                 {
+                    IsWorking = false;
                     MainForm.OnError(ex);
                 }
             });
@@ -147,8 +150,8 @@ namespace BackupProject
         {
             Thread th;
 
-            // Kept in a field so SetCancelStatus can abort it. An abort lands in the empty
-            // ThreadAbortException handler, and cancel has already reset the form.
+            // Kept in a field so SetCancelStatus can abort it. An abort lands in the
+            // ThreadAbortException handler, which ends the work; cancel has already reset the form.
             _restoreThread = new Thread(() =>
             {
                 try
@@ -164,9 +167,11 @@ namespace BackupProject
                 }
                 catch (ThreadAbortException)
                 {
+                    IsWorking = false;
                 }
                 catch (Exception ex)
                 {
+                    IsWorking = false;
                     MainForm.OnError(ex);
                 }
             });

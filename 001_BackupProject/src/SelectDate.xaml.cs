@@ -46,7 +46,10 @@ namespace BackupProject
 
         private void CommitListView_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
-            _selectCommit = (Commit)e.AddedItems[0];
+            // Deselecting leaves no commit picked, so the calendar and time box are read again.
+            _selectCommit = e.AddedItems.Count > 0 ? (Commit)e.AddedItems[0] : null;
+            if (_selectCommit == null)
+                return;
 
             MonthCalendar.SelectedDate = _selectCommit.CommitDate;
 

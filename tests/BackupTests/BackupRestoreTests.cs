@@ -85,6 +85,17 @@ namespace BackupTests
         }
 
         [Fact]
+        public void StorageListsAFolderOfMoreThanAThousandObjects()
+        {
+            var task = new TestTask();
+
+            for (var i = 0; i < 1001; i++)
+                Servers.Put(task.ServerPath("Task1_db", "files.db.gz@" + i));
+
+            Assert.Equal(1001, task.ServerFiles("Task1_db").Count);
+        }
+
+        [Fact]
         public void MissingLocalCatalogueComesFromStorage()
         {
             var task = MakeTask();

@@ -28,7 +28,15 @@ namespace BackupTests
 
         static Servers()
         {
-            var request = WebRequest.Create(S3Url + "/cool-backup-system");
+            Put("");
+        }
+
+        /// <summary>
+        /// Creates the bucket, or an empty object in it.
+        /// </summary>
+        public static void Put(string key)
+        {
+            var request = WebRequest.Create(S3Url + "/cool-backup-system" + (key == "" ? "" : "/" + key.Replace('\\', '/')));
             request.Method = "PUT";
             request.GetResponse().Close();
         }

@@ -37,8 +37,10 @@ namespace BackupProject.Storage
             serverPath = serverPath.Replace("\\", "/");
             AmazonS3Client s3Client = GetS3Client();
             var objectRequest = new GetObjectRequest { BucketName = _config.BucketName, Key = serverPath };
-            GetObjectResponse objectResponse = s3Client.GetObject(objectRequest); //Get object response
-            objectResponse.WriteResponseStreamToFile(localPath); //write response to file
+            using (GetObjectResponse objectResponse = s3Client.GetObject(objectRequest)) //Get object response
+            {
+                objectResponse.WriteResponseStreamToFile(localPath); //write response to file
+            }
         }
         
         public string[] GetFiles(string sourceFolder)
@@ -50,11 +52,17 @@ namespace BackupProject.Storage
             List<string> fileList = new List<string>();
             var listObjectRequest = new ListObjectsRequest { BucketName = _config.BucketName, Prefix = sourceFolder, Delimiter = "/" }; //request
             AmazonS3Client s3Client = GetS3Client(); //Client
-            ListObjectsResponse objectsResponse = s3Client.ListObjects(listObjectRequest);
-            foreach (S3Object obj in objectsResponse.S3Objects)
+            ListObjectsResponse objectsResponse;
+            // A listing comes in pages of up to 1000 keys; each next page starts after NextMarker.
+            do
             {
-                fileList.Add(obj.Key);
-            }
+                objectsResponse = s3Client.ListObjects(listObjectRequest);
+                foreach (S3Object obj in objectsResponse.S3Objects)
+                {
+                    fileList.Add(obj.Key);
+                }
+                listObjectRequest.Marker = objectsResponse.NextMarker;
+            } while (objectsResponse.IsTruncated);
             // Callers get null, not an empty array, when the folder holds no objects.
             if (fileList.Count == 0) return null;
             return fileList.ToArray();
