@@ -28,8 +28,6 @@ namespace CoreLibrary.Log
             {
                 foreach (string a in input)
                     sw.WriteLine(a);
-                sw.Close();
-                f_list.Close();
             }
         }
 
