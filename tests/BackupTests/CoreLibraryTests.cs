@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -221,7 +222,8 @@ namespace BackupTests
                     Thread.Sleep(100);
                     received = new WebClient().DownloadString(Servers.CompanyUrl + "/messages");
                 }
-                var logged = (JObject)JArray.Parse(received).Last;
+                // Another test's log call can reach the server later, so the entry is found by its text.
+                var logged = JArray.Parse(received).Children<JObject>().First(entry => ((string)entry["msg"]).Contains(message));
                 Assert.Contains(message, (string)logged["msg"]);
                 Assert.Equal(2, (int)logged["level"]);
             });
