@@ -234,7 +234,7 @@ namespace BackupProject
                     {
                         // File count and size come from the earlier estimate, not from this
                         // object's own totals.
-                        iMainForm.StatusUpdate(recoveryClass.LoadedDataLength, recoveryClass.UploadFileNum, _totalFileNum, _totalRestoreSize, false);
+                        iMainForm.StatusUpdate(recoveryClass.LoadedDataLength, recoveryClass.DownloadedFileNum, _totalFileNum, _totalRestoreSize, false);
                     }
 
                     if (recoveryClass.IsCompleted)

@@ -17,7 +17,7 @@ namespace BackupProject
     {
         private long _commitNum;
 
-        public int UploadFileNum;
+        public int DownloadedFileNum;
         public long LoadedDataLength;
         public bool IsCompleted;
         public bool IsWorking;
@@ -218,7 +218,7 @@ namespace BackupProject
             string path = Path.Combine(_config.LocalFolderPath, (string)record["folder"], (string)record["filename"]);
             string serverPath = Path.Combine(_config.AccountCode, _config.TaskName, (string)record["folder"], (String)record["filename"]);
             bool deleteFile = false;
-            bool uploadFile = false;
+            bool downloadFile = false;
 
             if ((long)record["is_deleted"] == 0)
             {
@@ -253,14 +253,14 @@ namespace BackupProject
                         if (crc != (long)record["crc32"])
                         {
                             deleteFile = true;
-                            uploadFile = true;
+                            downloadFile = true;
                         }
                     }
                 }
                 else
                 {
                     // A missing local file is downloaded with no delete step.
-                    uploadFile = true;
+                    downloadFile = true;
                 }
             }
             else
@@ -281,7 +281,7 @@ namespace BackupProject
                 DeleteAndCreateBak(path);
             }
 
-            if (uploadFile)
+            if (downloadFile)
             {
                 if (!_preview)
                 {
@@ -289,13 +289,13 @@ namespace BackupProject
 
                     // Progress is counted before the download, so the poller can run ahead of the
                     // bytes actually written.
-                    UploadFileNum++;
+                    DownloadedFileNum++;
                     LoadedDataLength += (long)record["file_size"];
 
                     bool needDecompress = (bool)Convert.ToBoolean(record["is_compressed"]);
 
                     RecoverFileNames.Add(Path.Combine((string)record["folder"], (String)record["filename"]));
-                    UploadData(serverPath, path, version, needDecompress);
+                    DownloadData(serverPath, path, version, needDecompress);
 
                     long originalCrc = (long)record["crc32"];
                     long currCrc = Crc32.GetFileCrc(path);
@@ -372,34 +372,34 @@ namespace BackupProject
             }
         }
 
-        private void UploadData(String serverPath, String localPath, long version, bool needDecompress)//Загружает файл с сервера
+        private void DownloadData(String serverPath, String localPath, long version, bool needDecompress)//Загружает файл с сервера
         {
             // The temp file sits on the target's drive under TempFolderForLoad and TaskName. Local
             // "D:\Data\x\a.txt" with LocalFolderPath "D:\Data" gives
             // "D:\<TempFolderForLoad>\<TaskName>\x\a.txt".
-            string uploadTepmFile = Path.Combine(Path.GetPathRoot(localPath), _config.TempFolderForLoad, _config.TaskName, localPath.Replace(_config.LocalFolderPath + Path.DirectorySeparatorChar, ""));
-            string archiveTempFile = uploadTepmFile + _config.CompressExt + _config.TempExt;
+            string downloadTempFile = Path.Combine(Path.GetPathRoot(localPath), _config.TempFolderForLoad, _config.TaskName, localPath.Replace(_config.LocalFolderPath + Path.DirectorySeparatorChar, ""));
+            string archiveTempFile = downloadTempFile + _config.CompressExt + _config.TempExt;
             string afterProcTempFile = localPath;
 
-            CheckDirectories(localPath, uploadTepmFile);
+            CheckDirectories(localPath, downloadTempFile);
             
             // Compressed data is decrypted into the archive temp file and then decompressed into
             // place; otherwise decryption writes straight to the local path.
             if (needDecompress)
             {
                 serverPath += _config.CompressExt;
-                uploadTepmFile = uploadTepmFile + _config.CompressExt;
+                downloadTempFile = downloadTempFile + _config.CompressExt;
                 afterProcTempFile = archiveTempFile;
             }
 
             // The server name ends with the encryption extension and "@" plus the version, e.g.
             // "...a.txt" + CompressExt + EncryptExt + "@4".
             serverPath = serverPath + _config.EncryptExt + "@" + version;
-            uploadTepmFile = uploadTepmFile + _config.EncryptExt + _config.TempExt;
+            downloadTempFile = downloadTempFile + _config.EncryptExt + _config.TempExt;
 
-            _storage.Download(serverPath, uploadTepmFile);
-            Helpers.DecryptFile(uploadTepmFile, afterProcTempFile, _config);
-            File.Delete(uploadTepmFile);
+            _storage.Download(serverPath, downloadTempFile);
+            Helpers.DecryptFile(downloadTempFile, afterProcTempFile, _config);
+            File.Delete(downloadTempFile);
 
             if (needDecompress)
             {
@@ -408,17 +408,17 @@ namespace BackupProject
             }
         }
 
-        private void CheckDirectories(string localPath, String uploadTepmFilePath)//Проверяет наличие временной директории
+        private void CheckDirectories(string localPath, String downloadTempFilePath)//Проверяет наличие временной директории
         {
 
             // The hidden load folder is created once at the drive root and reused by later
             // downloads.
-            if (!Directory.Exists(Path.GetPathRoot(uploadTepmFilePath) + _config.TempFolderForLoad))
+            if (!Directory.Exists(Path.GetPathRoot(downloadTempFilePath) + _config.TempFolderForLoad))
             {
-                DirectoryInfo dirInfo = Directory.CreateDirectory(Path.GetPathRoot(uploadTepmFilePath) + _config.TempFolderForLoad);//Создать скрытую папку для загрузки файлов
+                DirectoryInfo dirInfo = Directory.CreateDirectory(Path.GetPathRoot(downloadTempFilePath) + _config.TempFolderForLoad);//Создать скрытую папку для загрузки файлов
                 dirInfo.Attributes = FileAttributes.Hidden | FileAttributes.Directory;
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(uploadTepmFilePath));//Создает временную директорию для файла
+            Directory.CreateDirectory(Path.GetDirectoryName(downloadTempFilePath));//Создает временную директорию для файла
             Directory.CreateDirectory(Path.GetDirectoryName(localPath));//Создает исходную директорию
         }
 
@@ -426,7 +426,7 @@ namespace BackupProject
         {
             DataLength = 0;
             LoadedDataLength = 0;
-            UploadFileNum = 0;
+            DownloadedFileNum = 0;
             _commitNum = 0;
 
             IsCompleted = false;
