@@ -84,8 +84,7 @@ namespace BackupProject
                 json.Add(new JProperty("request", "GetBackupAmazonKeys"));
                 json.Add(new JProperty("accCode", config.AccountCode));
                 json.Add(new JProperty("password", password));
-                var parsJson = json.ToString();
-                var data = new HttpParams { Url = "https://api.example/main/RequestHandler.php", Data = parsJson, IsJson = true };
+                var data = new HttpParams { Url = "https://api.example/main/RequestHandler.php", Data = json.ToString(), IsJson = true };
                 var result = NetworkTools.HttpRequestEx(data);
 
                 var dt = CommonTools.CheckJson(result.Body);
@@ -207,7 +206,7 @@ namespace BackupProject
 
         public static List<string> GetAllTaskNames(IniRw2 openIniFile)
         {
-            var names = new List<object>(openIniFile.ListSections());
+            var names = openIniFile.ListSections();
             var excepSectName = new List<string> { "Account", "General", "LastTask" };
             var taskNames = new List<string>();
             foreach (var name in names)
@@ -215,14 +214,14 @@ namespace BackupProject
                 bool isTaskName = true;
                 foreach (var sectName in excepSectName)
                 {
-                    if (sectName == name.ToString())
+                    if (sectName == name)
                     {
                         isTaskName = false;
                     }
                 }
                 if (isTaskName)
                 {
-                    taskNames.Add((string)name);
+                    taskNames.Add(name);
                 }
             }
             return taskNames;

@@ -26,7 +26,7 @@ namespace BackupProject
         public MainWindow(string iniPath, bool startHidden)
         {
             InitializeComponent();
-            ProgramNameBlock.Text += CommonTools.StrVersion(107);
+            ProgramNameBlock.Text += CommonTools.StrVersion(App.Version);
             _mainForm = this;
             _config = new Configuration(iniPath);
             // Closing fires while the window is still loading, before the processor and
@@ -120,7 +120,7 @@ namespace BackupProject
                 // list skips the dialog.
                 if (lockedFiles.Count > 0)
                 {
-                    var fl = new FileList(false, false, true) { Owner = _mainForm._mainForm };
+                    var fl = new FileList(false, false, true) { Owner = _mainForm };
                     fl.SetData(0, lockedFiles);
                     fl.ShowDialog();
                 }
@@ -197,7 +197,7 @@ namespace BackupProject
                     {
                         if (!isBackup)
                         {
-                            var fl = new FileList(false, false, false) { Owner = _mainForm._mainForm };
+                            var fl = new FileList(false, false, false) { Owner = _mainForm };
                             fl.SetData(operationLength, namesToBackup);
                             fl.ShowDialog();
 
@@ -212,7 +212,7 @@ namespace BackupProject
                     {
                         SetButtonsEnabled(true);
                         ProgressBarText.Text = "0%";
-                        var fileList = new FileList(isBackup, true, false) { Owner = _mainForm._mainForm };
+                        var fileList = new FileList(isBackup, true, false) { Owner = _mainForm };
                         fileList.SetData(operationLength, namesToBackup);
                         fileList.ShowDialog();
                     }

@@ -51,7 +51,7 @@ namespace BackupProject
             // IsCancelled is not reset here; only SetCancelStatus changes it.
             ResetVariables();
 
-            mainDbPath = Path.Combine(_config.LocalFolderPath, "resources", _config.DatabaseName);
+            mainDbPath = Path.Combine(_config.LocalFolderPath, _config.InvisibleDbFolder, _config.DatabaseName);
 
             backupDbCrc = Crc32.GetFileCrc(mainDbPath);
             // A zero CRC cancels the run: the read loop stops at its first row and the database is
@@ -274,7 +274,7 @@ namespace BackupProject
             {
                 if (Helpers.CheckLockedForDel(path))
                 {
-                    LockedFiles.Add((string)path);
+                    LockedFiles.Add(path);
                     return false;
                 }
 
@@ -292,7 +292,7 @@ namespace BackupProject
                     DownloadedFileNum++;
                     LoadedDataLength += (long)record["file_size"];
 
-                    bool needDecompress = (bool)Convert.ToBoolean(record["is_compressed"]);
+                    bool needDecompress = Convert.ToBoolean(record["is_compressed"]);
 
                     RecoverFileNames.Add(Path.Combine((string)record["folder"], (String)record["filename"]));
                     DownloadData(serverPath, path, version, needDecompress);
