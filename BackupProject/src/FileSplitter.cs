@@ -247,11 +247,11 @@ namespace BackupProject
             var fi = new FileInfo(fileInputPath);
             // Sizes are decimal megabytes: a value of 5 gives 5,000,000 bytes per part, not
             // 5,242,880.
-            var buffer = partSizeMb * 1000000;
+            var partSize = partSizeMb * 1000000;
 
             // Example: a 12,000,000 byte file with 5 MB parts gives Ceiling(2.4) = 3 parts. An
             // empty file gives 0 parts, so nothing is written.
-            var parts = (int)Math.Ceiling((double)fi.Length / buffer);
+            var parts = (int)Math.Ceiling((double)fi.Length / partSize);
 
             using (var reader = new FileStream(fileInputPath, FileMode.Open, FileAccess.Read))
             {
@@ -270,7 +270,7 @@ namespace BackupProject
 
                         using (var writer = new FileStream(pathFile, FileMode.Create))
                         {
-                            var readBytes = bReader.ReadBytes(buffer);
+                            var readBytes = bReader.ReadBytes(partSize);
                             // Only the last part gets the end marker appended. JoinFiles relies on
                             // it to know where the file ends.
                             if (i == parts - 1)

@@ -87,10 +87,10 @@ namespace BackupProject
                 var data = new HttpParams { Url = "https://api.example/main/RequestHandler.php", Data = json.ToString(), IsJson = true };
                 var result = NetworkTools.HttpRequestEx(data);
 
-                var dt = CommonTools.CheckJson(result.Body);
+                var answer = CommonTools.CheckJson(result.Body);
 
-                var accessKey = (string) dt["AccessKeyId"];
-                var secretKey = (string) dt["SecretKey"];
+                var accessKey = (string) answer["AccessKeyId"];
+                var secretKey = (string) answer["SecretKey"];
                 config.AccessKey = accessKey;
                 config.SecretKey = secretKey;
                 config.OpenIniFile.Write("General", "AccessKey", CommonTools.EncryptStringXor(accessKey, Configuration.KeysXorKey));

@@ -353,8 +353,8 @@ namespace BackupProject
         private void SettingsButton_Click(object sender, RoutedEventArgs e)
         {
             _processor.IsWindowWork = true;
-            var selectTask = new SettingsWindow(_config) { Owner = _mainForm };
-            selectTask.ShowDialog();
+            var settingsWindow = new SettingsWindow(_config) { Owner = _mainForm };
+            settingsWindow.ShowDialog();
             _processor.IsWindowWork = false;
             _config.SetMainProperties();
             SetBeginAttributes();

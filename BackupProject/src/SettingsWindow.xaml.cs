@@ -109,11 +109,11 @@ namespace BackupProject
                 var subSplitFormats = format.Split('.');
                 // The text before the first dot is dropped, so an entry with no dot at all ("txt")
                 // yields nothing; "a.b.c" yields ".b;.c;".
-                var unused = true;
+                var isFirst = true;
                 foreach (var sFormat in subSplitFormats)
                 {
-                    if (unused)
-                        unused = false;
+                    if (isFirst)
+                        isFirst = false;
                     else if (sFormat.Length > 0)
                         correctFormats += "." + sFormat + ";";
                 }

@@ -85,11 +85,11 @@ namespace BackupProject.Storage
         {
             // The region follows the bucket name: one named bucket lives in APSoutheast2, every
             // other bucket is reached through EUCentral1.
-            RegionEndpoint euro = _config.BucketName == "cool-backup-system" ? RegionEndpoint.APSoutheast2 : RegionEndpoint.EUCentral1;
+            RegionEndpoint region = _config.BucketName == "cool-backup-system" ? RegionEndpoint.APSoutheast2 : RegionEndpoint.EUCentral1;
             // S3ServiceUrl in the ini points the client at another S3 server, path-style.
             if (_config.S3ServiceUrl != "")
                 return new AmazonS3Client(_config.AccessKey, _config.SecretKey, new AmazonS3Config { ServiceURL = _config.S3ServiceUrl, ForcePathStyle = true });
-            return new AmazonS3Client(_config.AccessKey, _config.SecretKey, euro);
+            return new AmazonS3Client(_config.AccessKey, _config.SecretKey, region);
         }
         #endregion
     }
