@@ -25,16 +25,16 @@ namespace CoreLibrary
         private static byte[] GetMultipartFormData(List<PostParam> postParameters, string boundary)
         {
             Stream formDataStream = new MemoryStream();
-            bool needsCLRF = false;
+            bool needsCRLF = false;
 
             foreach (PostParam param in postParameters)
             {
                 // Add a CRLF to allow multiple parameters to be added.
                 // Skip it on the first parameter, add it to subsequent parameters.
-                if (needsCLRF)
+                if (needsCRLF)
                     formDataStream.Write(Encoding.GetBytes("\r\n"), 0, Encoding.GetByteCount("\r\n"));
 
-                needsCLRF = true;
+                needsCRLF = true;
 
                 if (param.Value is FileParameter)
                 {

@@ -76,7 +76,7 @@ namespace CoreLibrary.Log
         }
     }
 
-    public static class ErrorLevelExtensions
+    public static class LogLevelExtensions
     {
         public static string ToFriendlyString(this LogLevel me)
         {

@@ -64,8 +64,8 @@ namespace CoreLibrary.Log
             {
                 RichBox.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Render, (Action)delegate
                 {
-                    var textRange1 = new TextRange(RichBox.Document.ContentStart, RichBox.Document.ContentEnd);
-                    string txt = textRange1.Text;
+                    var textRange = new TextRange(RichBox.Document.ContentStart, RichBox.Document.ContentEnd);
+                    string txt = textRange.Text;
                     string more = "";
                     if (txt.Length > 8000)
                     {
@@ -77,12 +77,12 @@ namespace CoreLibrary.Log
 
                     //append text
                     System.Windows.Documents.TextPointer caretPos = RichBox.Document.ContentEnd;
-                    TextRange tr1 = new TextRange(caretPos, caretPos);
-                    tr1.Text = msg;
+                    TextRange appended = new TextRange(caretPos, caretPos);
+                    appended.Text = msg;
 
                     SolidColorBrush brush = new SolidColorBrush();
                     brush.Color = (Color) ColorConverter.ConvertFromString(color);
-                    tr1.ApplyPropertyValue(System.Windows.Documents.TextElement.ForegroundProperty, brush);
+                    appended.ApplyPropertyValue(System.Windows.Documents.TextElement.ForegroundProperty, brush);
 
                     RichBox.ScrollToEnd();
                 });
