@@ -124,24 +124,24 @@ namespace BackupProject
         private static long FindDbCurrVersion(string serverPath, IStorage storage)
         {
             long curVersion = 0;
-            var versRecArr = new List<long>();
+            var versions = new List<long>();
             var names = storage.GetFiles(serverPath);
             if (names != null)
             {
-                foreach (var fileInf in names)
+                foreach (var name in names)
                 {
-                    var endOfPathIndex = fileInf.Length - 1;
+                    var endOfPathIndex = name.Length - 1;
                     for (var i = endOfPathIndex; i >= 0; i--)
                     {
-                        if (fileInf[i] != '@')
+                        if (name[i] != '@')
                             continue;
-                        versRecArr.Add(Convert.ToInt64(fileInf.Remove(0, i + 1)));
+                        versions.Add(Convert.ToInt64(name.Remove(0, i + 1)));
                         break;
                     }
                 }
             }
-            if (versRecArr.Count != 0)
-                curVersion = versRecArr.Max() + 1;
+            if (versions.Count != 0)
+                curVersion = versions.Max() + 1;
             return curVersion;
         }
 
